@@ -323,8 +323,8 @@ namespace Parallel_PowerGrid
         /// <summary>
         /// Fills batteries level by level. Each round gives every remaining battery the smallest
         /// free capacity. Batteries that are then full drop out. With free space of 10, 20 and 50
-        /// and 60 to store, the first round gives 10 each and leaves 30. The next level would need
-        /// 40, so the last 30 is split as 15 each.
+        /// and 60 to store, the first round gives 10 each and leaves 30. The second gives the two
+        /// left 10 each and leaves 10, less than the next level needs, so the last battery takes it.
         /// </summary>
         private void DistributeEnergyAmongParaBatteries(float energy)
         {
