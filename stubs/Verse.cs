@@ -417,7 +417,6 @@ namespace Verse
 
     public class Graphic_Linked : Graphic
     {
-        public Graphic subGraphic;
     }
 
     public enum LinkDrawerType
@@ -438,7 +437,7 @@ namespace Verse
     {
         public static Graphic WrapLinked(Graphic subGraphic, LinkDrawerType linkDrawerType)
         {
-            return new Graphic_Linked { subGraphic = subGraphic, path = subGraphic.path };
+            return new Graphic_Linked { path = subGraphic.path };
         }
     }
 

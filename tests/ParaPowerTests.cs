@@ -25,6 +25,15 @@ public class ParaPowerTests
         return socket.GetComp<CompPowerTrader>();
     }
 
+    // Grids with sockets at (0, 0) and (2, 0), joined by a conduit at (1, 0), after a tick.
+    private CompPowerTrader[] TwoGridsTicked(float wattsA, float wattsB, float batteryA = -1f, float batteryB = -1f)
+    {
+        CompPowerTrader[] sockets = { SocketOnGrid(0, wattsA, batteryA), SocketOnGrid(2, wattsB, batteryB) };
+        Host.Spawn(map, Host.Conduit, 1);
+        map.MapPostTick();
+        return sockets;
+    }
+
     private ParaNet NetOf(ThingWithComps thing) => thing.GetComp<Comp_ParaPower>().paranet;
 
     [Fact]
@@ -83,68 +92,49 @@ public class ParaPowerTests
     [Fact]
     public void SurplusGoesToTheGridThatIsShort()
     {
-        CompPowerTrader giver = SocketOnGrid(0, 300f);
-        Host.Spawn(map, Host.Conduit, 1);
-        CompPowerTrader taker = SocketOnGrid(2, -200f);
-        map.MapPostTick();
-        Assert.Equal(-200f, giver.PowerOutput);
-        Assert.Equal(200f, taker.PowerOutput);
+        CompPowerTrader[] sockets = TwoGridsTicked(300f, -200f);
+        Assert.Equal(-200f, sockets[0].PowerOutput);
+        Assert.Equal(200f, sockets[1].PowerOutput);
     }
 
     [Fact]
     public void WithNoGivingGridTheTakerGetsNothing()
     {
-        SocketOnGrid(0, 0f);
-        Host.Spawn(map, Host.Conduit, 1);
-        CompPowerTrader taker = SocketOnGrid(2, -200f);
-        map.MapPostTick();
-        Assert.Equal(0f, taker.PowerOutput);
+        Assert.Equal(0f, TwoGridsTicked(0f, -200f)[1].PowerOutput);
     }
 
     [Fact]
     public void SolarFlareSetsEverySocketToZero()
     {
-        CompPowerTrader giver = SocketOnGrid(0, 300f);
-        Host.Spawn(map, Host.Conduit, 1);
-        CompPowerTrader taker = SocketOnGrid(2, -200f);
-        map.MapPostTick();
+        CompPowerTrader[] sockets = TwoGridsTicked(300f, -200f);
         map.gameConditionManager.RegisterCondition(GameConditionDefOf.SolarFlare);
         map.MapPostTick();
-        Assert.Equal(0f, giver.PowerOutput);
-        Assert.Equal(0f, taker.PowerOutput);
+        Assert.All(sockets, socket => Assert.Equal(0f, socket.PowerOutput));
     }
 
     [Fact]
     public void SurplusChargesAGridBatteryBelow98Percent()
     {
-        CompPowerTrader giver = SocketOnGrid(0, 300f);
-        Host.Spawn(map, Host.Conduit, 1);
-        CompPowerTrader taker = SocketOnGrid(2, -200f, 0f);
-        map.MapPostTick();
-        Assert.Equal(-300f, giver.PowerOutput);
-        Assert.Equal(300f, taker.PowerOutput);
+        CompPowerTrader[] sockets = TwoGridsTicked(300f, -200f, batteryB: 0f);
+        Assert.Equal(-300f, sockets[0].PowerOutput);
+        Assert.Equal(300f, sockets[1].PowerOutput);
     }
 
     [Fact]
     public void InADeficitAGridBatteryWithEnergyGivesItsShare()
     {
-        CompPowerTrader giver = SocketOnGrid(0, 100f, 0.5f);
-        Host.Spawn(map, Host.Conduit, 1);
-        CompPowerTrader taker = SocketOnGrid(2, -400f);
-        map.MapPostTick();
-        Assert.Equal(-400f, giver.PowerOutput);
-        Assert.Equal(400f, taker.PowerOutput);
+        CompPowerTrader[] sockets = TwoGridsTicked(100f, -400f, batteryA: 0.5f);
+        Assert.Equal(-400f, sockets[0].PowerOutput);
+        Assert.Equal(400f, sockets[1].PowerOutput);
     }
 
     [Fact]
     public void SurplusChargesANetworkBatteryByItsShare()
     {
-        CompPowerTrader giver = SocketOnGrid(0, 300f);
-        Comp_ParaBattery battery = Host.Spawn(map, Host.ParaBattery, 1).GetComp<Comp_ParaBattery>();
-        CompPowerTrader taker = SocketOnGrid(2, -200f);
-        map.MapPostTick();
-        Assert.Equal(-300f, giver.PowerOutput);
-        Assert.Equal(200f, taker.PowerOutput);
+        Comp_ParaBattery battery = Host.Spawn(map, Host.ParaBattery, 1, 1).GetComp<Comp_ParaBattery>();
+        CompPowerTrader[] sockets = TwoGridsTicked(300f, -200f);
+        Assert.Equal(-300f, sockets[0].PowerOutput);
+        Assert.Equal(200f, sockets[1].PowerOutput);
         Assert.Equal(100f * CompPower.WattsToWattDaysPerTick, battery.StoredEnergy, 6);
     }
 
