@@ -14,6 +14,8 @@ using Verse;
 /// </summary>
 public static class Host
 {
+    // Read once, before the defs below that are taken from it.
+    private static readonly XElement ModDefs = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Defs", "ThingDefs.xml")).Root;
     public static readonly ThingDef Conduit = ModDef("ParaConduit");
     public static readonly ThingDef Socket = ModDef("ParaSocket");
     public static readonly ThingDef ParaBattery = ModDef("ParaBattery");
@@ -46,7 +48,7 @@ public static class Host
 
     private static ThingDef ModDef(string defName)
     {
-        XElement def = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Defs", "ThingDefs.xml")).Root.Elements("ThingDef").Single(e => (string)e.Element("defName") == defName);
+        XElement def = ModDefs.Elements("ThingDef").Single(e => (string)e.Element("defName") == defName);
         ThingDef thingDef = new ThingDef { defName = defName };
         foreach (XElement entry in def.Element("comps").Elements("li"))
         {
