@@ -189,7 +189,7 @@ namespace Parallel_PowerGrid
                     else
                     {
                         // With nothing to charge, each giver exports only its proportional share
-                        // of what the takers need.
+                        // of what the takers need, less what its own waiting consumers draw.
                         foreach (SocketNet item in givingSockets)
                         {
                             var dispower = (item.TotalPowerOut / awaitingGivingPower) * awaitingTakingPower;
@@ -198,7 +198,7 @@ namespace Parallel_PowerGrid
                             {
                                 if (item.TotalPowerOut > -item.variation)
                                 {
-                                    item.PowerOut += item.variation;
+                                    item.PowerOut -= item.variation;
                                 }
                             }
                             item.PowerOut += dispower;
@@ -233,7 +233,7 @@ namespace Parallel_PowerGrid
                         {
                             item.PowerOut -= item.variation;
                         }
-                        item.PowerOut = -item.TotalPowerOut;
+                        item.PowerOut -= item.TotalPowerOut;
                     }
                     foreach (SocketNet item2 in storingSockets)
                     {

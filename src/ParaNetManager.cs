@@ -200,7 +200,8 @@ namespace Parallel_PowerGrid
                     if (paraThingPower != null)
                     {
                         // Things on layer -1 join a net on any layer.
-                        if (paraThingPower.Layer == Layer || paraThingPower.Layer == -1)
+                        // A part already in a live net, such as one beside it on this cell, gets no second net.
+                        if ((paraThingPower.Layer == Layer || paraThingPower.Layer == -1) && !allNets.Contains(paraThingPower.paranet))
                         {
                             if (paraThingPower is Comp_ParaTransmitter transmitter)
                             {
@@ -216,6 +217,14 @@ namespace Parallel_PowerGrid
                             
                         }
                     }
+                }
+            }
+            // Layer -1 also rebuilds the nets of every layer from 0 to 3 that stand on this cell.
+            if (Layer == -1)
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    TryCreateNetAt(cell, i);
                 }
             }
         }

@@ -36,15 +36,25 @@ public class ParaPowerTests
 
     private ParaNet NetOf(ThingWithComps thing) => thing.GetComp<Comp_ParaPower>().paranet;
 
+    // A consumer of the given watts on the socket's grid that is off, waiting for power.
+    private void AddWaitingConsumer(CompPowerTrader socket, float watts)
+    {
+        CompPowerTrader consumer = Host.SpawnPowered(map, watts, 7, 7).GetComp<CompPowerTrader>();
+        consumer.PowerOn = false;
+        socket.transNet.powerComps.Add(consumer);
+    }
+
     [Fact]
     public void SocketsAndConduitsSideBySideFormOneNet()
     {
+        ThingWithComps under = Host.Spawn(map, Host.Conduit, 0);
         ThingWithComps[] line = { Host.Spawn(map, Host.Socket, 0), Host.Spawn(map, Host.Conduit, 1), Host.Spawn(map, Host.Conduit, 2), Host.Spawn(map, Host.Socket, 3) };
         Host.Grid(line[0]);
         Host.Grid(line[3]);
         map.MapPostTick();
         ParaNet net = Assert.Single(Manager.allNets);
         Assert.All(line, thing => Assert.Same(net, NetOf(thing)));
+        Assert.Same(net, NetOf(under));
         Assert.Equal(2, net.Sockets.Count);
         Assert.True(net.hasPowerSource);
     }
@@ -74,6 +84,10 @@ public class ParaPowerTests
         Assert.Same(NetOf(conduit), NetOf(anyLayer));
         Assert.NotSame(NetOf(conduit), NetOf(otherLayer));
         Assert.Equal(2, Manager.allNets.Count);
+        anyLayer.Destroy();
+        map.MapPostTick();
+        Assert.Contains(NetOf(conduit), Manager.allNets);
+        Assert.Equal(2, Manager.allNets.Count);
     }
 
     [Fact]
@@ -95,6 +109,9 @@ public class ParaPowerTests
         CompPowerTrader[] sockets = TwoGridsTicked(300f, -200f);
         Assert.Equal(-200f, sockets[0].PowerOutput);
         Assert.Equal(200f, sockets[1].PowerOutput);
+        AddWaitingConsumer(sockets[0], -50f);
+        map.MapPostTick();
+        Assert.Equal(-150f, sockets[0].PowerOutput);
     }
 
     [Fact]
@@ -126,6 +143,9 @@ public class ParaPowerTests
         CompPowerTrader[] sockets = TwoGridsTicked(100f, -400f, batteryA: 0.5f);
         Assert.Equal(-400f, sockets[0].PowerOutput);
         Assert.Equal(400f, sockets[1].PowerOutput);
+        AddWaitingConsumer(sockets[1], -50f);
+        map.MapPostTick();
+        Assert.Equal(450f, sockets[1].PowerOutput);
     }
 
     [Fact]
