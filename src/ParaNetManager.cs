@@ -66,7 +66,7 @@ namespace Parallel_PowerGrid
         /// A change is applied as a deregistration followed by a registration, so the net is torn
         /// down and rebuilt. Unspawned things are ignored.
         /// </summary>
-        public void Notfiy_TransmitterTransmitsPowerNowChanged(Comp_ParaPower transmitter)
+        public void Notify_TransmitterTransmitsPowerNowChanged(Comp_ParaPower transmitter)
         {
             if (!transmitter.parent.Spawned)
             {

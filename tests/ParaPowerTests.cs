@@ -96,7 +96,7 @@ public class ParaPowerTests
         ThingWithComps[] line = Enumerable.Range(0, 3).Select(x => Host.Spawn(map, Host.Conduit, x)).ToArray();
         map.MapPostTick();
         ParaNet old = NetOf(line[0]);
-        Manager.Notfiy_TransmitterTransmitsPowerNowChanged(line[1].GetComp<Comp_ParaPower>());
+        Manager.Notify_TransmitterTransmitsPowerNowChanged(line[1].GetComp<Comp_ParaPower>());
         map.MapPostTick();
         ParaNet net = Assert.Single(Manager.allNets);
         Assert.NotSame(old, net);
