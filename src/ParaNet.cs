@@ -288,32 +288,32 @@ namespace Parallel_PowerGrid
         {
             if (extra < 0f)
             {
-                float num = -extra;
+                float remaining = -extra;
                 // This per-battery share is fixed from the starting total. Each pass takes at most
                 // that much from each battery, and less from one that holds less.
-                float num2 = num / ParaGivingBats.Count();
-                int num3 = 0;
-                while (num > 1E-07f)
+                float share = remaining / ParaGivingBats.Count();
+                int passes = 0;
+                while (remaining > 1E-07f)
                 {
                     for (int i = 0; i < ParaGivingBats.Count; i++)
                     {
-                        float num4 = Mathf.Min(num2, ParaGivingBats[i].StoredEnergy);
-                        ParaGivingBats[i].DrawPower(num4);
-                        num -= num4;
-                        if (num < 1E-07f)
+                        float drawn = Mathf.Min(share, ParaGivingBats[i].StoredEnergy);
+                        ParaGivingBats[i].DrawPower(drawn);
+                        remaining -= drawn;
+                        if (remaining < 1E-07f)
                         {
                             return;
                         }
                     }
                     // The draw stops after 11 passes even if some energy is still owed. The
                     // warning below reports the remainder.
-                    num3++;
-                    if (num3 > 10)
+                    passes++;
+                    if (passes > 10)
                     {
                         break;
                     }
                 }
-                if (num > 1E-07f)
+                if (remaining > 1E-07f)
                 {
                     Verse.Log.Warning("Drew energy from a ParaNet that didn't have it.");
                     return;
@@ -337,35 +337,35 @@ namespace Parallel_PowerGrid
             // The shuffle varies which battery sits where in the list. Removal runs from the end
             // so the indices stay valid.
             batteriesShuffled.Shuffle<Comp_ParaBattery>();
-            int num = 0;
+            int iterations = 0;
             while (batteriesShuffled.Any<Comp_ParaBattery>())
             {
-                num++;
+                iterations++;
                 // This cap ends the loop if rounds never run out of batteries or energy.
-                if (num > 10000)
+                if (iterations > 10000)
                 {
                     Log.Error("Too many iterations.");
                     break;
                 }
-                float a = float.MaxValue;
+                float level = float.MaxValue;
                 for (int i = 0; i < batteriesShuffled.Count; i++)
                 {
-                    a = Mathf.Min(a, batteriesShuffled[i].AmountCanAccept);
+                    level = Mathf.Min(level, batteriesShuffled[i].AmountCanAccept);
                 }
-                if (energy >= a * (float)batteriesShuffled.Count)
+                if (energy >= level * (float)batteriesShuffled.Count)
                 {
                     for (int j = batteriesShuffled.Count - 1; j >= 0; j--)
                     {
                         float amountCanAccept = batteriesShuffled[j].AmountCanAccept;
                         // A battery whose free space equals the level is full after this round. A
                         // battery with none gets nothing and is removed.
-                        bool flag = amountCanAccept <= 0f || amountCanAccept == a;
-                        if (a > 0f)
+                        bool fullAfterRound = amountCanAccept <= 0f || amountCanAccept == level;
+                        if (level > 0f)
                         {
-                            batteriesShuffled[j].AddEnergy(a);
-                            energy -= a;
+                            batteriesShuffled[j].AddEnergy(level);
+                            energy -= level;
                         }
-                        if (flag)
+                        if (fullAfterRound)
                         {
                             batteriesShuffled.RemoveAt(j);
                         }
@@ -380,10 +380,10 @@ namespace Parallel_PowerGrid
                 {
                     // The energy cannot fill the next level, so it is split evenly and the loop
                     // ends.
-                    float num2 = energy / (float)batteriesShuffled.Count;
+                    float share = energy / (float)batteriesShuffled.Count;
                     for (int k = 0; k < batteriesShuffled.Count; k++)
                     {
-                        batteriesShuffled[k].AddEnergy(num2);
+                        batteriesShuffled[k].AddEnergy(share);
                     }
                     energy = 0f;
                     break;
