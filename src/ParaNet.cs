@@ -178,7 +178,7 @@ namespace Parallel_PowerGrid
                         }
                         if (ParaChargingBats.Count > 0)
                         {
-                            float para = ((float)ParaChargingBats.Count() / (float)ChargingBatteries) * givingpower;
+                            float para = (ParaChargingBats.Count() / (float)ChargingBatteries) * givingpower;
                             // Battery energy is in watt-days, so the watt share is converted to a
                             // per-tick amount before it is stored.
                             para *= CompPower.WattsToWattDaysPerTick;
@@ -239,7 +239,7 @@ namespace Parallel_PowerGrid
                     {
                         if (item2.GivingBats.Count > 0)
                         {
-                            float givingpower = ((float)item2.GivingBats.Count / (float)GivingBatteries) * Overall_Giving_Power;
+                            float givingpower = (item2.GivingBats.Count / (float)GivingBatteries) * Overall_Giving_Power;
                             item2.PowerOut += givingpower;
                         }
 
@@ -248,7 +248,7 @@ namespace Parallel_PowerGrid
                     {
                         // A negative watt share becomes a negative per-tick energy, which
                         // ChangeStoredParaEnergy draws from the network batteries.
-                        float para = ((float)ParaGivingBats.Count() / (float)GivingBatteries) * Overall_Giving_Power;
+                        float para = (ParaGivingBats.Count() / (float)GivingBatteries) * Overall_Giving_Power;
                         para *= CompPower.WattsToWattDaysPerTick;
                         ChangeStoredParaEnergy(para);
                     }
@@ -315,7 +315,7 @@ namespace Parallel_PowerGrid
                 }
                 if (remaining > 1E-07f)
                 {
-                    Verse.Log.Warning("Drew energy from a ParaNet that didn't have it.");
+                    Log.Warning("Drew energy from a ParaNet that didn't have it.");
                     return;
                 }
             }
@@ -328,7 +328,7 @@ namespace Parallel_PowerGrid
         /// </summary>
         private void DistributeEnergyAmongParaBatteries(float energy)
         {
-            if (energy <= 0f || !ParaChargingBats.Any<Comp_ParaBattery>())
+            if (energy <= 0f || !ParaChargingBats.Any())
             {
                 return;
             }
@@ -336,9 +336,9 @@ namespace Parallel_PowerGrid
             batteriesShuffled.AddRange(ParaChargingBats);
             // The shuffle varies which battery sits where in the list. Removal runs from the end
             // so the indices stay valid.
-            batteriesShuffled.Shuffle<Comp_ParaBattery>();
+            batteriesShuffled.Shuffle();
             int iterations = 0;
-            while (batteriesShuffled.Any<Comp_ParaBattery>())
+            while (batteriesShuffled.Any())
             {
                 iterations++;
                 // This cap ends the loop if rounds never run out of batteries or energy.
@@ -352,7 +352,7 @@ namespace Parallel_PowerGrid
                 {
                     level = Mathf.Min(level, batteriesShuffled[i].AmountCanAccept);
                 }
-                if (energy >= level * (float)batteriesShuffled.Count)
+                if (energy >= level * batteriesShuffled.Count)
                 {
                     for (int j = batteriesShuffled.Count - 1; j >= 0; j--)
                     {
@@ -380,7 +380,7 @@ namespace Parallel_PowerGrid
                 {
                     // The energy cannot fill the next level, so it is split evenly and the loop
                     // ends.
-                    float share = energy / (float)batteriesShuffled.Count;
+                    float share = energy / batteriesShuffled.Count;
                     for (int k = 0; k < batteriesShuffled.Count; k++)
                     {
                         batteriesShuffled[k].AddEnergy(share);
@@ -455,12 +455,7 @@ namespace Parallel_PowerGrid
                 // twice.
                 if (Sockets.Contains(paraSocket))
                 {
-                    Log.Error(string.Concat(new object[]
-                    {
-                        "PowerNet adding powerComp ",
-                        paraSocket,
-                        " which it already has."
-                    }));
+                    Log.Error("PowerNet adding powerComp " + paraSocket + " which it already has.");
                 }
                 else
                 {
@@ -472,12 +467,7 @@ namespace Parallel_PowerGrid
             {
                 if (ParaBats.Contains(paraBattery))
                 {
-                    Log.Error(string.Concat(new object[]
-                    {
-                        "PowerNet adding batteryComp ",
-                        paraBattery,
-                        " which it already has."
-                    }));
+                    Log.Error("PowerNet adding batteryComp " + paraBattery + " which it already has.");
                     return;
                 }
                 ParaBats.Add(paraBattery);
