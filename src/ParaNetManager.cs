@@ -23,7 +23,7 @@ namespace Parallel_PowerGrid
         /// </summary>
         private struct DelayedAction
         {
-            public ParaNetManager.DelayedActionType type;
+            public DelayedActionType type;
 
             public Comp_ParaPower ParaPower;
 
@@ -35,7 +35,7 @@ namespace Parallel_PowerGrid
 
 
 
-            public DelayedAction(ParaNetManager.DelayedActionType type, Comp_ParaPower paracomp)
+            public DelayedAction(DelayedActionType type, Comp_ParaPower paracomp)
             {
                 this.type = type;
                 ParaPower = paracomp;
@@ -54,7 +54,7 @@ namespace Parallel_PowerGrid
 
         private ParaNetMap ParaMapManager;
 
-        private List<ParaNetManager.DelayedAction> delayedActions = new List<ParaNetManager.DelayedAction>();
+        private List<DelayedAction> delayedActions = new List<DelayedAction>();
 
         public List<ParaNet> allNets = new List<ParaNet>();
 
@@ -72,18 +72,18 @@ namespace Parallel_PowerGrid
             {
                 return;
             }
-            delayedActions.Add(new ParaNetManager.DelayedAction(ParaNetManager.DelayedActionType.transmitterDeReg, transmitter));
-            delayedActions.Add(new ParaNetManager.DelayedAction(ParaNetManager.DelayedActionType.transmitterReg, transmitter));
+            delayedActions.Add(new DelayedAction(DelayedActionType.transmitterDeReg, transmitter));
+            delayedActions.Add(new DelayedAction(DelayedActionType.transmitterReg, transmitter));
             NotifyDrawersForWireUpdate(transmitter.parent.Position);
         }
         public void Notify_TransmitterSpawned(Comp_ParaPower newTransmitter)
         {
-            delayedActions.Add(new ParaNetManager.DelayedAction(ParaNetManager.DelayedActionType.transmitterReg, newTransmitter));
+            delayedActions.Add(new DelayedAction(DelayedActionType.transmitterReg, newTransmitter));
             NotifyDrawersForWireUpdate(newTransmitter.parent.Position);
         }
         public void Notify_TransmitterDespawned(Comp_ParaPower oldTransmitter)
         {
-            delayedActions.Add(new ParaNetManager.DelayedAction(ParaNetManager.DelayedActionType.transmitterDeReg, oldTransmitter));
+            delayedActions.Add(new DelayedAction(DelayedActionType.transmitterDeReg, oldTransmitter));
             NotifyDrawersForWireUpdate(oldTransmitter.parent.Position);
         }
         public void NotifyDrawersForWireUpdate(IntVec3 root)
@@ -148,10 +148,10 @@ namespace Parallel_PowerGrid
             int count = delayedActions.Count;
             for (int i = 0; i < count; i++)
             {
-                ParaNetManager.DelayedAction delayedAction = delayedActions[i];
-                switch (delayedActions[i].type)
+                DelayedAction delayedAction = delayedActions[i];
+                switch (delayedAction.type)
                 {
-                    case ParaNetManager.DelayedActionType.transmitterReg:
+                    case DelayedActionType.transmitterReg:
                         // A registration runs only if the thing has not moved since it was queued.
                         // Nets on adjacent cells are destroyed so they can be rebuilt as one
                         // joined net.
@@ -165,7 +165,7 @@ namespace Parallel_PowerGrid
                             }
                         }
                         break;
-                    case ParaNetManager.DelayedActionType.transmitterDeReg:
+                    case DelayedActionType.transmitterDeReg:
                         TryDestroyNetAt(delayedAction.position, delayedAction.Layer);
                         delayedAction.ParaPower.ResetPowerVars();
                         break;
@@ -173,8 +173,8 @@ namespace Parallel_PowerGrid
             }
             for (int j = 0; j < count; j++)
             {
-                ParaNetManager.DelayedAction delayedAction = delayedActions[j];
-                if((delayedAction.type == ParaNetManager.DelayedActionType.transmitterReg && delayedAction.position == delayedAction.ParaPower.parent.Position) || delayedAction.type == ParaNetManager.DelayedActionType.transmitterDeReg)
+                DelayedAction delayedAction = delayedActions[j];
+                if((delayedAction.type == DelayedActionType.transmitterReg && delayedAction.position == delayedAction.ParaPower.parent.Position) || delayedAction.type == DelayedActionType.transmitterDeReg)
                 {
                     TryCreateNetAt(delayedAction.position, delayedAction.Layer);
                     foreach (IntVec3 cell in GenAdj.CellsAdjacentCardinal(delayedAction.position, delayedAction.rotation, delayedAction.ParaPower.parent.def.size))
